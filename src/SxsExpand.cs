@@ -1,0 +1,50 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace SafeEraseAgent
+{
+    public static class SxsExpand
+    {
+        /// <summary>
+        /// Runs the helper tool matching the OS bitness and maps every outcome to 0 for success or
+        /// int.MaxValue for failure. Output streams are redirected but never read, so a tool that
+        /// writes a lot could fill a pipe and block WaitForExit.
+        /// </summary>
+        private static int CallSxsExp(string arguments)
+        {
+            Process process = Process.Start(new ProcessStartInfo(Environment.Is64BitOperatingSystem ? "SxsExp64.exe" : "SxsExp32.exe", arguments)
+            {
+                RedirectStandardError = true,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+                CreateNoWindow = true
+            });
+            if (process == null) return int.MaxValue;
+            process.WaitForExit();
+            if (process.ExitCode == 0) return process.ExitCode;
+            return int.MaxValue;
+        }
+
+        /// <summary>
+        /// Returns the path of a new temp file holding the expanded data, or null if the tool
+        /// failed; the temp file is created either way and is not deleted here.
+        /// </summary>
+        public static string Expand(string filename)
+        {
+            string TempFile = Path.GetTempFileName();
+            int result = CallSxsExp("\"" + filename + "\" \"" + TempFile + "\"");
+            return result == 0 ? TempFile : null;
+        }
+
+        /// <summary>
+        /// Returns true only when the tool exits with code 0.
+        /// </summary>
+        public static bool ApplyDelta(string sourceFile, string deltaFile, string targetFile)
+        {
+            int result = CallSxsExp(" /d \"" + sourceFile + "\" \"" + deltaFile + "\" \"" + targetFile + "\"");
+            return result == 0;
+        }
+    }
+}
