@@ -6,11 +6,8 @@ using System.ServiceProcess;
 using FunctionCore;
 using FunctionCore.NativeMethods;
 using FunctionCore.ServiceInterface;
-using FunctionCore.NativeTypes;
 using Microsoft.Win32;
-using FunctionCore.DeviceInfo;
 using System.ServiceModel.Channels;
-using SafeEraseAgentBase;
 
 namespace SafeEraseAgent
 {

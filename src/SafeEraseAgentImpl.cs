@@ -5,9 +5,6 @@ using FunctionCore.Wrapper;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using SafeEraseAgent;
-using SDDGenerics.BaseSupport.Engine;
-using SDDGenerics.BaseSupport.ServiceInterface;
-using SDDGenerics.BaseSupport.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -56,7 +53,7 @@ namespace SafeEraseAgent
             try
             {
                 RegistryKey rg = Microsoft.Win32.Registry.LocalMachine;
-                RegistryKey rgSetKey = rg.CreateSubKey("SOFTWARE\\ALRITRA\\ALRITRA SafeErase\\" + Constants.MajorAssemblyVersion);
+                RegistryKey rgSetKey = rg.CreateSubKey("SOFTWARE\\ALRITRA\\ALRITRA SafeErase\\" + Constants.MajorVersion);
 
                 rgSetKey.SetValue("LogFile", Path.Combine(LogClass.LogDirectory, "DI_Engine.log"));
             }

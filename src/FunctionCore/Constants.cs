@@ -1,0 +1,7 @@
+namespace FunctionCore
+{
+    public static class Constants
+    {
+        public const string MajorVersion = "1";
+    }
+}

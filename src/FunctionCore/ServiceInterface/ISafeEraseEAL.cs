@@ -1,0 +1,10 @@
+using System.ServiceModel;
+
+namespace FunctionCore.ServiceInterface
+{
+    [ServiceContract]
+    public interface ISafeEraseEAL
+    {
+        [OperationContract] bool Ping();
+    }
+}

@@ -1,0 +1,7 @@
+namespace SafeEraseAgentBase
+{
+    public interface ISafeEraseAgent
+    {
+        bool Run(string product);
+    }
+}
