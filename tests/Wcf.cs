@@ -64,7 +64,7 @@ namespace SafeEraseAgent.Tests
     public class Recorder : ISafeEraseCallback
     {
         public int Answer = 1;
-        public NativeMethods.ESafeErasePromptAnswer PromptAnswer = NativeMethods.ESafeErasePromptAnswer.Quit;
+        public Func<NativeMethods.PROMPT_CALLBACK, NativeMethods.ESafeErasePromptAnswer> Prompt;
         public readonly ConcurrentQueue<object> Calls = new ConcurrentQueue<object>();
 
         private int Record(object data)
@@ -84,9 +84,7 @@ namespace SafeEraseAgent.Tests
         public NativeMethods.ESafeErasePromptAnswer UserPrompt(NativeMethods.PROMPT_CALLBACK data)
         {
             Record(data);
-            var answer = PromptAnswer;
-            PromptAnswer = NativeMethods.ESafeErasePromptAnswer.Quit;
-            return answer;
+            return Prompt(data);
         }
     }
 }
