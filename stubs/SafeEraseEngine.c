@@ -484,7 +484,6 @@ int EraseFreespace(FREEPARAM *p, int ignoreSSD)
     char dir[PATH_MAX], tmp[PATH_MAX + 32];
     struct stat st;
     struct statvfs vs;
-    REQUIRE(p != NULL);
     REQUIRE_METHOD(p->sem);
     FREECB f = { .iDiskId = p->dwDiskId, .iRegionId = p->dwRegionNumber, .iPassTotal = passes[p->sem] };
     JOB j = { p->cb, &f, &f.iPassCurr, &f.iProgress, &f.llFreeClsuterTotalBytesE, p->sem, p->bAnalyzeOnly };
