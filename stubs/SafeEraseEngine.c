@@ -246,12 +246,14 @@ static int erase_items(char **items, int n, int sem, int analyze, CALLBACK cb, c
 {
     LISTCB l = { .iItemTotal = n, .iPassTotal = passes[sem], .bIsItemErase = !analyze };
     JOB j = { cb, &l, &l.iPassCurr, &l.iProgress, &l.llItemDoneSize, sem, analyze };
-    for (int i = 0; i < n; i++)
-        walk(items[i], add_size, &l.llTotalBytesA);
+    int64_t sizes[n > 0 ? n : 1];
+    for (int i = 0; i < n; i++) {
+        sizes[i] = 0;
+        walk(items[i], add_size, &sizes[i]);
+        l.llTotalBytesA += sizes[i];
+    }
     for (int i = 0; i < n; i++) {
         struct stat st;
-        int64_t size = 0;
-        walk(items[i], add_size, &size);
         to16(items[i], l.szItemName, MAXP);
         l.iItemCurr = i + 1;
         l.iPassCurr = l.iProgress = l.bIsItemDone = 0;
@@ -267,7 +269,7 @@ static int erase_items(char **items, int n, int sem, int analyze, CALLBACK cb, c
             return 0;
         l.bIsItemDone = 1;
         l.iProgress = 100;
-        l.llItemDoneSize = size;
+        l.llItemDoneSize = sizes[i];
         if (!cb(&l))
             return 0;
     }
