@@ -138,8 +138,7 @@ namespace SafeEraseAgent
                 SafeEraseAgent.Callback.Callback(ServiceAction.COMPLETE, 0, "PrepareBootEnvironment8");
 
                 SafeEraseAgent.Callback.Callback(ServiceAction.REAGENTC_ENABLE, 0, "PrepareBootEnvironment9");
-                StartBootEnvironment();
-                return true;
+                return StartBootEnvironment();
             }
             catch (Exception ex)
             {
@@ -318,7 +317,8 @@ namespace SafeEraseAgent
             string list = string.Join("|", objectDictionary[objectList]);
             IntPtr token = IntPtr.Zero;
             NativeMethods.WTSQueryUserToken(NativeMethods.WTSGetActiveConsoleSessionId(), ref token);
-            return System.Security.Principal.WindowsIdentity.RunImpersonated(new Microsoft.Win32.SafeHandles.SafeAccessTokenHandle(token),
+            using (var tokenHandle = new Microsoft.Win32.SafeHandles.SafeAccessTokenHandle(token))
+            return System.Security.Principal.WindowsIdentity.RunImpersonated(tokenHandle,
                 () =>
                 {
                     return NativeMethods.RunList(list, sem, bAnalyzeOnly, ListCallback, ignoreSSD);
@@ -361,9 +361,8 @@ namespace SafeEraseAgent
                 // Randomize data before erasure
                 rand.NextBytes(myByte);
                 //create temp file with the chunk size and write the whole chunk to it
-                FileStream fs = File.Create(tempFile, (int) defaultChunkSize, FileOptions.WriteThrough);
-                fs.Write(myByte, 0, (int) defaultChunkSize);
-                fs.Close();
+                using (FileStream fs = File.Create(tempFile, (int) defaultChunkSize, FileOptions.WriteThrough))
+                    fs.Write(myByte, 0, (int) defaultChunkSize);
                 sw.Stop();
 
                 //delete tempfile
@@ -372,6 +371,8 @@ namespace SafeEraseAgent
             }
             catch
             {
+                //delete what the failed write left behind
+                try { File.Delete(tempFile); } catch { }
                 return -1;
             }
             finally
@@ -575,7 +576,8 @@ namespace SafeEraseAgent
                     context = new PrincipalContext(ContextType.Machine);
                 }
 
-                var user = UserPrincipal.FindByIdentity(context, username);
+                using (context)
+                using (var user = UserPrincipal.FindByIdentity(context, username))
                 if (user != null)
                 {
                     return user.GetAuthorizationGroups().Any(principal =>

@@ -174,7 +174,7 @@ namespace SafeEraseAgent
         private void PFInvalidParameterCallback(IntPtr ptranswer)
         {
                 InvalidParameterHandlerData data = (InvalidParameterHandlerData)Marshal.PtrToStructure(ptranswer, typeof(InvalidParameterHandlerData));
-                Callback.ExceptionCallback(data);
+                Callback?.ExceptionCallback(data);
         }
         protected override void OnStop()
         {

@@ -13,28 +13,31 @@ namespace SafeEraseAgent
         /// </summary>
         private static int CallSxsExp(string arguments)
         {
-            Process process = Process.Start(new ProcessStartInfo(Environment.Is64BitOperatingSystem ? "SxsExp64.exe" : "SxsExp32.exe", arguments)
+            using (Process process = Process.Start(new ProcessStartInfo(Environment.Is64BitOperatingSystem ? "SxsExp64.exe" : "SxsExp32.exe", arguments)
             {
                 RedirectStandardError = true,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
                 CreateNoWindow = true
-            });
-            if (process == null) return int.MaxValue;
-            process.WaitForExit();
-            if (process.ExitCode == 0) return process.ExitCode;
-            return int.MaxValue;
+            }))
+            {
+                if (process == null) return int.MaxValue;
+                process.WaitForExit();
+                if (process.ExitCode == 0) return process.ExitCode;
+                return int.MaxValue;
+            }
         }
 
         /// <summary>
         /// Returns the path of a new temp file holding the expanded data, or null if the tool
-        /// failed; the temp file is created either way and is not deleted here.
+        /// failed; the temp file is then deleted here.
         /// </summary>
         public static string Expand(string filename)
         {
             string TempFile = Path.GetTempFileName();
             int result = CallSxsExp("\"" + filename + "\" \"" + TempFile + "\"");
+            if (result != 0) File.Delete(TempFile);
             return result == 0 ? TempFile : null;
         }
 

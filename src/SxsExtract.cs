@@ -153,8 +153,8 @@ namespace SafeEraseAgent
 
         /// <summary>
         /// Walks a manifest and everything it references, queuing manifests, catalogs and WinSxS
-        /// folders into CopyList. Nothing guards against cycles, so two manifests that reference
-        /// each other recurse without end.
+        /// folders into CopyList. A manifest already in CopyList is not walked again, so manifests
+        /// that reference each other end the walk.
         /// </summary>
         public void RecurseManifestHierarchy(string packageName, string publicKeyToken, string arch, string lang, string version)
         {
@@ -183,6 +183,7 @@ namespace SafeEraseAgent
 
             foreach (var possibleFile in possibleFiles)
             {
+                if (CopyList.ContainsKey(possibleFile)) continue;
                 var fileName = possibleFile;
                 var srcFileName = "";
                 var destFileName = "";
