@@ -383,7 +383,7 @@ namespace SafeEraseAgent
         }
 
 
-        private int EraseRegionCallback(IntPtr param0)
+        private int EraseRegionCallback(IntPtr param)
         {
             if (SafeEraseAgent.PauseEngine)
             {
@@ -392,11 +392,11 @@ namespace SafeEraseAgent
                     Thread.Sleep(500);
                 }
             }
-            if (param0 == IntPtr.Zero)
+            if (param == IntPtr.Zero)
                 return 1;
 
             var callbackParam =
-                (NativeMethods._DISKEARSE_CALLBACK) Marshal.PtrToStructure(param0,
+                (NativeMethods._DISKEARSE_CALLBACK) Marshal.PtrToStructure(param,
                     typeof(NativeMethods._DISKEARSE_CALLBACK));
 
             if (SafeEraseAgent.Callback.EraseDiskCallback(callbackParam) == 0)
@@ -407,7 +407,7 @@ namespace SafeEraseAgent
        
 
 
-        private int MoveFilesCallback(IntPtr param0)
+        private int MoveFilesCallback(IntPtr param)
         {
             if (SafeEraseAgent.PauseEngine)
             {
@@ -416,11 +416,11 @@ namespace SafeEraseAgent
                     Thread.Sleep(500);
                 }
             }
-            if (param0 == IntPtr.Zero)
+            if (param == IntPtr.Zero)
                 return 1;
 
             var callbackParam =
-                (NativeMethods._LISTMOVE_CALLBACK) Marshal.PtrToStructure(param0,
+                (NativeMethods._LISTMOVE_CALLBACK) Marshal.PtrToStructure(param,
                     typeof(NativeMethods._LISTMOVE_CALLBACK));
 
             if (SafeEraseAgent.Callback.ListMoveCallback(callbackParam) == 0)
@@ -428,7 +428,7 @@ namespace SafeEraseAgent
             return 1;
         }
 
-        private int EraseFreespaceCallback(IntPtr param0)
+        private int EraseFreespaceCallback(IntPtr param)
         {
             if (SafeEraseAgent.PauseEngine)
             {
@@ -437,11 +437,11 @@ namespace SafeEraseAgent
                     Thread.Sleep(500);
                 }
             }
-            if (param0 == IntPtr.Zero)
+            if (param == IntPtr.Zero)
                 return 1;
 
             var callbackParam =
-                (NativeMethods.FREESPACEWIPING_CALLBACK) Marshal.PtrToStructure(param0,
+                (NativeMethods.FREESPACEWIPING_CALLBACK) Marshal.PtrToStructure(param,
                     typeof(NativeMethods.FREESPACEWIPING_CALLBACK));
 
             FreespaceWipingEventArgs e = new FreespaceWipingEventArgs
@@ -478,7 +478,7 @@ namespace SafeEraseAgent
             return 1;
         }
 
-        private int ListCallback(IntPtr param0)
+        private int ListCallback(IntPtr param)
         {
             if (SafeEraseAgent.PauseEngine)
             {
@@ -487,11 +487,11 @@ namespace SafeEraseAgent
                     Thread.Sleep(500);
                 }
             }
-            if (param0 == IntPtr.Zero)
+            if (param == IntPtr.Zero)
                 return 1;
 
             var callbackParam =
-                (NativeMethods.LISTEARSE_CALLBACK) Marshal.PtrToStructure(param0,
+                (NativeMethods.LISTEARSE_CALLBACK) Marshal.PtrToStructure(param,
                     typeof(NativeMethods.LISTEARSE_CALLBACK));
 
 
@@ -521,7 +521,7 @@ namespace SafeEraseAgent
             return 1;
         }
 
-        private int UneraseCallback(IntPtr param0)
+        private int UneraseCallback(IntPtr param)
         {
             if (SafeEraseAgent.PauseEngine)
             {
@@ -530,10 +530,10 @@ namespace SafeEraseAgent
                     Thread.Sleep(500);
                 }
             }
-            if (param0 == IntPtr.Zero)
+            if (param == IntPtr.Zero)
                 return 1;
 
-            var callbackParam = (NativeMethods.ANALYZE_CALLBACK) Marshal.PtrToStructure(param0,
+            var callbackParam = (NativeMethods.ANALYZE_CALLBACK) Marshal.PtrToStructure(param,
                 typeof(NativeMethods.ANALYZE_CALLBACK));
 
 

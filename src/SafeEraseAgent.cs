@@ -157,23 +157,23 @@ namespace SafeEraseAgent
             NativeMethods.InstallInvalidParameterHandler(PFInvalidParameterCallback);
         }
 
-        private NativeMethods.ESafeErasePromptAnswer PFUserPromptCallback(IntPtr ptranswer)
+        private NativeMethods.ESafeErasePromptAnswer PFUserPromptCallback(IntPtr param)
         {
-            if(ptranswer==IntPtr.Zero)
+            if(param==IntPtr.Zero)
             {
                 return NativeMethods.ESafeErasePromptAnswer.Quit;
             }
             else
             {
-                NativeMethods.PROMPT_CALLBACK data = (NativeMethods.PROMPT_CALLBACK)Marshal.PtrToStructure(ptranswer, typeof(NativeMethods.PROMPT_CALLBACK));
+                NativeMethods.PROMPT_CALLBACK data = (NativeMethods.PROMPT_CALLBACK)Marshal.PtrToStructure(param, typeof(NativeMethods.PROMPT_CALLBACK));
 
                 return Callback.UserPrompt(data);
             }
         }
 
-        private void PFInvalidParameterCallback(IntPtr ptranswer)
+        private void PFInvalidParameterCallback(IntPtr param)
         {
-                InvalidParameterHandlerData data = (InvalidParameterHandlerData)Marshal.PtrToStructure(ptranswer, typeof(InvalidParameterHandlerData));
+                InvalidParameterHandlerData data = (InvalidParameterHandlerData)Marshal.PtrToStructure(param, typeof(InvalidParameterHandlerData));
                 Callback?.ExceptionCallback(data);
         }
         protected override void OnStop()
