@@ -459,7 +459,7 @@ namespace SafeEraseAgent
                 clusterTipFileCurr = callbackParam.llClusterTipFileCurr,
                 clusterTipFileName = callbackParam.szClusterTipFileName,
                 clusterTipFileTotal = callbackParam.llClusterTipFileTotal,
-                freeClusterTotalBytesE = callbackParam.llFreeClsuterTotalBytesE,
+                freeClusterTotalBytesE = callbackParam.llFreeClusterTotalBytesE,
                 freeFSRecordCurr = callbackParam.llFreeFSRecordCurr,
                 freeFSRecordTotal = callbackParam.llFreeFSRecordTotal,
                 freeFSTotalBytesE = callbackParam.llFreeFSTotalBytesE,

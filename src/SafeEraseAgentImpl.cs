@@ -69,12 +69,12 @@ namespace SafeEraseAgent
         {
             Environment.SetEnvironmentVariable("ProcessRegistryBaseKey",
                 "SOFTWARE\\ALRITRA\\ALRITRA SafeErase\\" + Constants.MajorVersion, EnvironmentVariableTarget.Process);
-            string product = "Engine_" + string.Format(CultureInfo.CurrentCulture, "{0}", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.CurrentCulture) + ".log");
+            string logFileName = "Engine_" + DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.CurrentCulture) + ".log";
             try
             {
                 RegistryKey rg = Microsoft.Win32.Registry.LocalMachine;
                 RegistryKey rg2 = rg.CreateSubKey("SOFTWARE\\ALRITRA\\ALRITRA SafeErase\\" + Constants.MajorVersion);
-                rg2.SetValue("__LogFile__", Path.Combine(LogClass.LogDirectory, product));
+                rg2.SetValue("__LogFile__", Path.Combine(LogClass.LogDirectory, logFileName));
                 rg2 = rg.CreateSubKey("SOFTWARE\\ALRITRA\\ALRITRA SafeErase\\" + Constants.MajorVersion);
                 rg2.SetValue("__LogLevel__", 15, Microsoft.Win32.RegistryValueKind.DWord);
                 rg2 = rg.CreateSubKey("SOFTWARE\\ALRITRA\\ALRITRA SafeErase\\" + Constants.MajorVersion);
@@ -117,12 +117,12 @@ namespace SafeEraseAgent
         {
             Environment.SetEnvironmentVariable("ProcessRegistryBaseKey",
                 "SOFTWARE\\ALRITRA\\ALRITRA SafeErase\\" + Constants.MajorVersion, EnvironmentVariableTarget.Process);
-            string product = "Engine_" + string.Format(CultureInfo.CurrentCulture, "{0}", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.CurrentCulture) + ".log");
+            string logFileName = "Engine_" + DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.CurrentCulture) + ".log";
             try
             {
                 RegistryKey rg = Microsoft.Win32.Registry.LocalMachine;
                 RegistryKey rg2 = rg.CreateSubKey("SOFTWARE\\ALRITRA\\ALRITRA SafeErase\\" + Constants.MajorVersion);
-                rg2.SetValue("__LogFile__", Path.Combine(LogDirectory, product));
+                rg2.SetValue("__LogFile__", Path.Combine(LogDirectory, logFileName));
                 rg2 = rg.CreateSubKey("SOFTWARE\\ALRITRA\\ALRITRA SafeErase\\" + Constants.MajorVersion);
                 rg2.SetValue("__LogLevel__", 15, Microsoft.Win32.RegistryValueKind.DWord);
                 rg2 = rg.CreateSubKey("SOFTWARE\\ALRITRA\\ALRITRA SafeErase\\" + Constants.MajorVersion);

@@ -35,10 +35,10 @@ namespace SafeEraseAgent
         /// </summary>
         public static string Expand(string filename)
         {
-            string TempFile = Path.GetTempFileName();
-            int result = CallSxsExp("\"" + filename + "\" \"" + TempFile + "\"");
-            if (result != 0) File.Delete(TempFile);
-            return result == 0 ? TempFile : null;
+            string tempFile = Path.GetTempFileName();
+            int result = CallSxsExp("\"" + filename + "\" \"" + tempFile + "\"");
+            if (result != 0) File.Delete(tempFile);
+            return result == 0 ? tempFile : null;
         }
 
         /// <summary>

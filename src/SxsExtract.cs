@@ -34,11 +34,11 @@ namespace SafeEraseAgent
             {
                 file.Read(data, 0, 4);
             }
-            string headr = new string(data);
-            if (headr.StartsWith("DCM")) return true;
-            if (headr.StartsWith("DCN")) return true;
-            if (headr.StartsWith("DCS")) return true;
-            if (headr.StartsWith("PA30")) return true;
+            string header = new string(data);
+            if (header.StartsWith("DCM")) return true;
+            if (header.StartsWith("DCN")) return true;
+            if (header.StartsWith("DCS")) return true;
+            if (header.StartsWith("PA30")) return true;
             return false;
         }
 
@@ -53,8 +53,8 @@ namespace SafeEraseAgent
             {
                 file.Read(data, 0, 4);
             }
-            string headr = new string(data);
-            if (headr.StartsWith("DCD")) return true;
+            string header = new string(data);
+            if (header.StartsWith("DCD")) return true;
             return false;
         }
 
@@ -68,8 +68,8 @@ namespace SafeEraseAgent
             {
                 file.Read(data, 0, 4);
             }
-            string headr = new string(data);
-            if (headr.StartsWith("DCH")) return true;
+            string header = new string(data);
+            if (header.StartsWith("DCH")) return true;
             return false;
         }
 

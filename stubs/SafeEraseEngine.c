@@ -50,7 +50,7 @@ typedef struct {
 } DISKCB;
 
 typedef struct {
-    int64_t llFSRecordTotal, llClusterTipFileCurr, llClusterTipFileTotal, llFreeClsuterTotalBytesE,
+    int64_t llFSRecordTotal, llClusterTipFileCurr, llClusterTipFileTotal, llFreeClusterTotalBytesE,
         llFreeFSRecordCurr, llFreeFSRecordTotal, llFreeFSTotalBytesE, llFreeSpaceClusterCurr,
         llFreeSpaceClusterTotal, llTotalBytesA, llTotalBytesE;
     uint32_t dwWin32Error;
@@ -488,7 +488,7 @@ int EraseFreespace(FREEPARAM *p, int ignoreSSD)
     struct statvfs vs;
     REQUIRE_METHOD(p->sem);
     FREECB f = { .iDiskId = p->dwDiskId, .iRegionId = p->dwRegionNumber, .iPassTotal = passes[p->sem] };
-    JOB j = { p->cb, &f, &f.iPassCurr, &f.iProgress, &f.llFreeClsuterTotalBytesE, p->sem, p->bAnalyzeOnly };
+    JOB j = { p->cb, &f, &f.iPassCurr, &f.iProgress, &f.llFreeClusterTotalBytesE, p->sem, p->bAnalyzeOnly };
     snprintf(dir, sizeof dir, "%s/Disk%u/Region%u", root(), p->dwDiskId, p->dwRegionNumber);
     if (stat(dir, &st) || !S_ISDIR(st.st_mode) || statvfs(dir, &vs))
         return 0;

@@ -93,7 +93,7 @@ namespace FunctionCore.ServiceInterface
             public long llFSRecordTotal;
             public long llClusterTipFileCurr;
             public long llClusterTipFileTotal;
-            public long llFreeClsuterTotalBytesE;
+            public long llFreeClusterTotalBytesE;
             public long llFreeFSRecordCurr;
             public long llFreeFSRecordTotal;
             public long llFreeFSTotalBytesE;
