@@ -52,8 +52,6 @@ namespace SafeEraseAgent
                 var workDir = Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine),
                     ("winre-backup" + DateTime.Now.Ticks.ToString("X")));
                 var recov = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "recovery");
-                FileVersionInfo fvi =
-                    FileVersionInfo.GetVersionInfo(Path.Combine(Environment.SystemDirectory, "ntdll.dll"));
                 //new version of windows needs to be winpe-fied
                 if (ExecuteProcess(adk + "\\Windows Preinstallation Environment\\copype.cmd", architecture + workDir,
                         adk + "\\Windows Preinstallation Environment", adk + "\\Deployment Tools\\x86\\oscdimg") != 0)
@@ -238,7 +236,6 @@ namespace SafeEraseAgent
                 }
                 
                 LogClass.WriteToLog("res contains trashfiles");
-                var strList = new string[trashFileCount];
                 var mPtrArray = new IntPtr[trashFileCount];
 
                 LogClass.WriteToLog("try Marshal.copy");

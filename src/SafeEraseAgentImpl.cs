@@ -4,7 +4,6 @@ using FunctionCore.Utilities;
 using FunctionCore.Wrapper;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
-using SafeEraseAgent;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -13,9 +12,6 @@ using System.IO;
 
 namespace SafeEraseAgent
 {
-    // ----------------------------
-    // SafeErase agent service implementation
-    // ----------------------------
     public class SafeEraseAgentImpl : FunctionCore.ServiceInterface.ISafeEraseAgent
     {
         public static string prod { get; private set; }
@@ -145,7 +141,6 @@ namespace SafeEraseAgent
         {
             try
             {
-                RegistryKey rg = Microsoft.Win32.Registry.LocalMachine;
                 RegistryKey rg2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\ALRITRA\\ALRITRA SafeErase\\" + Constants.MajorVersion, true);
                 if (rg2.GetValue("LogFile") != null)
                 {
@@ -164,7 +159,6 @@ namespace SafeEraseAgent
         {
             try
             {
-                RegistryKey rg = Microsoft.Win32.Registry.LocalMachine;
                 RegistryKey rg2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\ALRITRA\\ALRITRA SafeErase\\" + Constants.MajorVersion, true);
 
                 if (rg2.GetValue("__LogFile__") != null)

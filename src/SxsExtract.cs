@@ -232,8 +232,8 @@ namespace SafeEraseAgent
                 }
 
                 // Uses "*" for the version so that every installed version of this component's
-                // folder is queued; the returned array itself goes unused.
-                var assemblies = ExtractPossibleAssemblyFolders(winsxs, CreateAssemblyIDWildcard(assemblyName, assemblyPublicKeyToken, assemblyProcessorArchitecture, assemblyLanguage, "*"));
+                // folder is queued.
+                ExtractPossibleAssemblyFolders(winsxs, CreateAssemblyIDWildcard(assemblyName, assemblyPublicKeyToken, assemblyProcessorArchitecture, assemblyLanguage, "*"));
 
                 FindReferencedAssemblies(manifestXmlDoc, "//assembly/dependency/dependentAssembly/assemblyIdentity");
                 FindReferencedAssemblies(manifestXmlDoc, "//assembly/package/update/package/assemblyIdentity");
@@ -251,7 +251,7 @@ namespace SafeEraseAgent
             {
                 if (File.Exists(file))
                 {
-                    ProcessFile(file, Path.Combine(targetPath, CopyList[file])); ;
+                    ProcessFile(file, Path.Combine(targetPath, CopyList[file]));
                 }
                 else
                 {
