@@ -40,7 +40,8 @@ namespace SafeEraseAgent.Tests
         public void Dispose()
         {
             factory.Abort();
-            host.Abort();
+            // Abort gives Mono's listener loop no time to end, and it then sets a closed handle.
+            host.Close(TimeSpan.FromSeconds(10));
         }
     }
 
